@@ -687,7 +687,7 @@ private void parsedata()
 			}
 		}
 
-		else if (star >= 0)
+		else if (star >= 0 && star < dollar)
 		{
 			Buffer.BlockCopy(parsebuffer,star+1,parsebuffer,0,parseptr-star-1);
 			parseptr -= star+1;
