@@ -59,6 +59,11 @@ public class GPSSerialTests : IDisposable
         if (!gps.Opened)
             gps.Open(line.Port, 4800);
         line.Write(nmea);
+        Until(ready);
+    }
+
+    private static void Until(Func<bool> ready)
+    {
         for (int i = 0; i < 100 && !ready(); i++)
             Thread.Sleep(50);
     }
@@ -186,8 +191,7 @@ public class GPSSerialTests : IDisposable
         Assert.Equal(7, device.ControlRef.DataBits);
         Assert.Equal(StopBits.Two, device.ControlRef.StopBits);
         line.Write(Cycle);
-        for (int i = 0; i < 100 && device.getgprmc == ""; i++)
-            Thread.Sleep(50);
+        Until(() => device.getgprmc != "");
         Assert.Equal("48.1173000", device.GetPosition(0).Latitude);
         device.Close();
     }
