@@ -39,9 +39,8 @@ static int Main(string[] args)
     Console.WriteLine("Data age: " + gps.DataAge + " ms");
 
     string[,] sats = gps.GetSatellitesData();
-    int count = Math.Min(sats.GetLength(0), int.Parse(gps.SatellitesInViewCount));
     Console.WriteLine("PRN  SNR  Azimuth  Elevation  Used");
-    for (int i = 0; i < count; i++)
+    for (int i = 0; i < sats.GetLength(0); i++)
         Console.WriteLine("{0,-4} {1,-4} {2,-8} {3,-10} {4}", sats[i,0], sats[i,1], sats[i,2], sats[i,3], sats[i,4]);
 
     Console.WriteLine(gps.GPGGA);

@@ -136,9 +136,9 @@ public string[,] GetSatellitesData()
     if(!valid) 
       return new string[0,5];  
 
-    retstring = new string [gpsdata.SatellitesInViewPRNs.Length,5];
+    retstring = new string [Math.Min(int.Parse(gpsdata.SatellitesInView,cul),gpsdata.SatellitesInViewPRNs.Length),5];
     
-    for (numSatelliteVehicles = 0; numSatelliteVehicles < gpsdata.SatellitesInViewPRNs.Length; numSatelliteVehicles ++)
+    for (numSatelliteVehicles = 0; numSatelliteVehicles < retstring.GetLength(0); numSatelliteVehicles ++)
     {
         retstring[numSatelliteVehicles,0] = gpsdata.SatellitesInViewPRNs[numSatelliteVehicles];        
         retstring[numSatelliteVehicles,1] = gpsdata.SatellitesInViewSignalToNoiseRatio[numSatelliteVehicles];
@@ -222,7 +222,7 @@ public double Time
 get {
     string time = gpsdata.UTCTime;    
     string date = gpsdata.UTCDate;
-    if( time == null || date == null)    
+    if( string.IsNullOrEmpty(time) || string.IsNullOrEmpty(date))    
        return 0;
     time = time.Substring(0,2) + ":" + time[2] + time[3] + ":" + time[4] + time[5];        
     date = date.Substring(0,2) + "/" + date[2] + date[3] + "/" + date[4] + date[5];
@@ -478,7 +478,7 @@ public GpsDevice()
 public void Open(string com,int baudrate)
 {
     
-    if(!(nmeaopen || parseopen) )
+    if(!sp.IsOpen)
     {
 	sp.PortName = com;
     sp.BaudRate = baudrate;
@@ -729,7 +729,7 @@ private void getGPGSV(string[] items)
 		count = int.Parse(items[3],cul) - index;
 		count = count > 4 ? 4 : count;
 		
-        for(int i=index,k=0;i<index+count;i++, k += 4)
+        for(int i=index,k=0;i<index+count && i<GPS_MAX_SATELLITES;i++, k += 4)
         {
             gpsdata.SatellitesInViewPRNs[i] = items[4+k];
             gpsdata.SatellitesInViewElevation[i] = items[5+k];

@@ -1,7 +1,5 @@
-/* Stand-in for a serial port's modem-control lines (DTR, RTS, ...), preloaded (LD_PRELOAD)
- * into the process that opens a pseudo-terminal as its port: a pseudo-terminal has no such
- * lines, so the real ioctl fails there with ENOTTY. This answers TIOCMGET, TIOCMSET, TIOCMBIS
- * and TIOCMBIC itself in that case, keeping the lines' bits; every other ioctl goes through. */
+/* Stand-in for a serial port's modem-control lines (DTR, RTS), preloaded (LD_PRELOAD) where a
+ * pseudo-terminal is the port: it answers TIOCMGET/SET/BIS/BIC when the real ioctl says ENOTTY. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>

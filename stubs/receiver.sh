@@ -1,6 +1,5 @@
 #!/usr/bin/env bash
-# Stand-in for a GPS receiver (a device: not rebuilt). Makes a virtual serial line with socat,
-# whose port end is linked at $2 (default /tmp/gps0), and sends the NMEA sentences of file $1
-# (default stubs/sample.nmea) down it once a second, as a receiver repeats its output, until stopped.
+# Stand-in for a GPS receiver (a device): sends NMEA file $1 once a second down a socat
+# virtual serial line whose port end is linked at $2, until stopped.
 file=${1:-$(dirname "$0")/sample.nmea}
 while cat "$file"; do sleep 1; done | socat -u STDIN PTY,rawer,link="${2:-/tmp/gps0}"

@@ -127,6 +127,11 @@ public class GPSSerialTests : IDisposable
         string[,] sats = gps.GetSatellitesData();
         Assert.Equal(new[] { "01", "46", "083", "40", "false" }, new[] { sats[0,0], sats[0,1], sats[0,2], sats[0,3], sats[0,4] });
         Assert.Equal(new[] { "24", "48", "100", "60", "true" }, new[] { sats[7,0], sats[7,1], sats[7,2], sats[7,3], sats[7,4] });
+        Assert.Equal(8, sats.GetLength(0));
+
+        Feed(string.Concat(Enumerable.Range(1, 4).Select(n => "$GPGSV,4," + n + ",13,9" + n + ",40,083,46,,,,,,,,,,,,*4B\r\n")), () => gps.GPGSV.StartsWith("$GPGSV,4,4"));
+        gps.GetGpsData(0);
+        Assert.Equal("93", gps.GetSatellitesData()[8,0]);
     }
 
     [Fact]
@@ -154,12 +159,16 @@ public class GPSSerialTests : IDisposable
         Assert.False(gps.GetGpsData(0));
         Assert.Equal(gps.InvalidData, gps.Latitude);
         Assert.Equal(gps.InvalidData, gps.Speed);
+
+        string noFix = "$GPRMC,,V,,,,,,,,,,N*53\r\n";
+        Feed(noFix + noFix + noFix + noFix, () => gps.GPRMC == noFix.Trim());
+        gps.GetGpsData(0);
+        Assert.Equal(0, gps.Time);
     }
 
     [Fact]
     public void PassThrough()
     {
-        gps.Open(line.Port, 4800);
         gps.NMEAOpen();
         Assert.True(gps.NMEAOpened);
         Feed(Cycle, () => gps.GPRMC != "");
