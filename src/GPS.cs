@@ -130,7 +130,7 @@ get {
 public string[,] GetSatellitesData()
 {
     string[,] retstring;
-    int numSatelliteVehicles,j;
+    int satellite,j;
  
     bool valid = SatellitesIdValid && gpsdata.SatellitesInViewPRNs != null; 
     if(!valid) 
@@ -138,13 +138,13 @@ public string[,] GetSatellitesData()
 
     retstring = new string [Math.Min(int.Parse(gpsdata.SatellitesInView,cul),gpsdata.SatellitesInViewPRNs.Length),5];
     
-    for (numSatelliteVehicles = 0; numSatelliteVehicles < retstring.GetLength(0); numSatelliteVehicles ++)
+    for (satellite = 0; satellite < retstring.GetLength(0); satellite ++)
     {
-        retstring[numSatelliteVehicles,0] = gpsdata.SatellitesInViewPRNs[numSatelliteVehicles];        
-        retstring[numSatelliteVehicles,1] = gpsdata.SatellitesInViewSignalToNoiseRatio[numSatelliteVehicles];
-        retstring[numSatelliteVehicles,2] = gpsdata.SatellitesInViewAzimuth[numSatelliteVehicles];
-        retstring[numSatelliteVehicles,3] = gpsdata.SatellitesInViewElevation[numSatelliteVehicles];
-        retstring[numSatelliteVehicles,4] = "false"; // this sat is not used for fix 
+        retstring[satellite,0] = gpsdata.SatellitesInViewPRNs[satellite];        
+        retstring[satellite,1] = gpsdata.SatellitesInViewSignalToNoiseRatio[satellite];
+        retstring[satellite,2] = gpsdata.SatellitesInViewAzimuth[satellite];
+        retstring[satellite,3] = gpsdata.SatellitesInViewElevation[satellite];
+        retstring[satellite,4] = "false"; // this sat is not used for fix 
 
          
         try
@@ -153,9 +153,9 @@ public string[,] GetSatellitesData()
             for (j=0 ;j< int.Parse(gpsdata.SatelliteCount,cul);j++)
             {
              
-                if(gpsdata.SatellitesUsedPRNs[j] == retstring[numSatelliteVehicles,0])
+                if(gpsdata.SatellitesUsedPRNs[j] == retstring[satellite,0])
                 {
-                  retstring[numSatelliteVehicles,4] = "true"; // this sat is used for fix 
+                  retstring[satellite,4] = "true"; // this sat is used for fix 
                   break;
                 }
             }            
