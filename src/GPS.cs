@@ -385,7 +385,7 @@ public string NMEAReadString()
 { 
   int read;
   read = gps.NMEARead(nmeabytes,nmeabytes.Length);
-  return System.Text.Encoding.ASCII.GetString(nmeabytes,0,read);
+  return Encoding.ASCII.GetString(nmeabytes,0,read);
 }
 
 
@@ -660,7 +660,7 @@ private void parsedata()
 		if (dollar>=0 && star > dollar && parseptr > star+2)
 		{
 			lastdata = DateTime.Now;
-			line = System.Text.Encoding.ASCII.GetString(parsebuffer,dollar,star-dollar+3);
+			line = Encoding.ASCII.GetString(parsebuffer,dollar,star-dollar+3);
 			Buffer.BlockCopy(parsebuffer,star+1,parsebuffer,0,parseptr-star-1);
 			parseptr -= star+1;
 
