@@ -501,7 +501,7 @@ public void Close()
 
 public _GPS_POSITION GetPosition(int maxage)
 {
-	if ((DateTime.Now-lastdata).Ticks > maxage*10000L && maxage !=0 )
+	if ((DateTime.Now-lastdata).Ticks > maxage*TimeSpan.TicksPerMillisecond && maxage !=0 )
 		gpsdata.ValidFields = 0;
 	return this.gpsdata;
 }
@@ -516,7 +516,7 @@ public bool Opened
 public double DataAge{
    get
    {
-       return  (DateTime.Now-lastdata).Ticks / 10000;
+       return  (DateTime.Now-lastdata).Ticks / TimeSpan.TicksPerMillisecond;
    } 
 }   
 
